@@ -86,7 +86,7 @@ namespace IxreVia
 
     internal static class UpdateHandoffProtocol
     {
-        private static void ValidateNonce(string nonce)
+        internal static void ValidateNonce(string nonce)
         {
             Guid parsed;
             // The round trip through ToString("N") accepts only 32 lowercase hex digits. Braces,

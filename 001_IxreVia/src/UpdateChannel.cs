@@ -168,7 +168,7 @@ namespace IxreVia
         }
         internal static UpdateRelease ParseAndVerify(byte[] manifestBytes)
         {
-            return ParseAndVerifyCore(manifestBytes, @"<RSAKeyValue><Modulus>qR4pbhxeMYy5Qa2stWB9nEOWanYFx3L8TWfvIAepE2AYRH97KIuCyUIrOZ/mMLVROqOc7fARdpMP+z8PyvvBWoDJ9wgUdaOABPnrtJNNlIAbwrpDT0C7/MCFteiq4VzmZukvCTJm1FqUtqRoBP6sSpFXG1cXxmrrLh1JaqUUQI+2H6Q2WYXrfRzklAvTNvnyigWBkARA4xRVj23H/nKD/shFS8F9LIDnwPyXUI/7e2/aB9+K9/jDZ2QdQGFFTwItx91pvLGdhhahfvGTn94e9MMIB0yqcrDAWqEgfm/5kW6D4nAZcCnzRl226poc/QdkP4kUZcs5B6jqpBXlTtNKRmZ0hMYAZBqQqgBvrq+ilbovvmgPCWm00vJLJb2fxRMfKx+50/Uz0OQnQRHAiYlouOvLUPHb8Kvf+i7DHdjmBRQQdIdIJFC/cewvJHaFM5DPOi22f6WzPjZQT9LcrMM1VQu59194hj58SNcxgwSDDvmY2h8wLL9P69AOHAaCiBtt</Modulus><Exponent>AQAB</Exponent></RSAKeyValue>");
+            return ParseAndVerifyCore(manifestBytes, UpdateTrust.PublicKeyXml);
         }
 
         private static UpdateRelease ParseAndVerifyCore(byte[] manifestBytes, string publicKeyXml)
