@@ -39,9 +39,6 @@ namespace IxreVia
         private const uint FileAttributeDirectory = 0x00000010;
         private const uint FileAttributeReparsePoint = 0x00000400;
 
-        [DllImport("kernel32.dll", EntryPoint = "CreateFileW", CharSet = CharSet.Unicode, SetLastError = true)]
-        private static extern SafeFileHandle CreateFile(string fileName, uint desiredAccess, uint shareMode, IntPtr securityAttributes, uint creationDisposition, uint flagsAndAttributes, IntPtr templateFile);
-
         /// <summary>A state file, held against writing and deletion while it is parsed.</summary>
         internal static SafeFileHandle OpenStateRead(string path) { return Open(path); }
 
@@ -55,7 +52,7 @@ namespace IxreVia
             // it, and the pins are no longer needed.
             using (new UpdateDirectoryPins(Path.GetDirectoryName(path)))
             {
-                SafeFileHandle handle = CreateFile(path, GenericRead, FileShareRead, IntPtr.Zero, OpenExisting, FileFlagOpenReparsePoint, IntPtr.Zero);
+                SafeFileHandle handle = NativeFiles.CreateFileW(path, GenericRead, FileShareRead, IntPtr.Zero, OpenExisting, FileFlagOpenReparsePoint, IntPtr.Zero);
                 if (handle.IsInvalid)
                 {
                     int error = Marshal.GetLastWin32Error();
