@@ -45,14 +45,17 @@ namespace IxreVia
     /// </summary>
     internal static class AdvancedCleanup
     {
-        /// <summary>Deep mode only, in the order components, delivery, previous-windows.</summary>
+        /// <summary>
+        /// Deep mode only, in the order delivery, previous-windows, components: dism's component
+        /// cleanup leaves TrustedInstaller busy for a while, which would postpone what follows it.
+        /// </summary>
         internal static List<AdvancedCleanupAction> Plan(CleanupOptions options)
         {
             List<AdvancedCleanupAction> plan = new List<AdvancedCleanupAction>();
             if (options == null || !options.DeepCleaning) return plan;
-            if (options.WindowsComponents) plan.Add(new AdvancedCleanupAction { Id = "components", Name = "Nettoyage des composants Windows" });
             if (options.DeliveryOptimization) plan.Add(new AdvancedCleanupAction { Id = "delivery", Name = "Cache d’optimisation de distribution" });
             if (options.PreviousWindows) plan.Add(new AdvancedCleanupAction { Id = "previous-windows", Name = "Ancienne installation de Windows" });
+            if (options.WindowsComponents) plan.Add(new AdvancedCleanupAction { Id = "components", Name = "Nettoyage des composants Windows" });
             return plan;
         }
 

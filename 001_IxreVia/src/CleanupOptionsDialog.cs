@@ -107,7 +107,7 @@ namespace IxreVia
         private void EnableDeepOptions()
         {
             // The deep flags mean nothing in Standard mode, so their boxes are greyed, not cleared:
-            // switching back to Approfondi restores the earlier choice.
+            // switching back to Approfondi restores the earlier choice while the dialog is open.
             foreach (CheckBox box in files) box.Enabled = deep.Checked;
             foreach (CheckBox box in operations) box.Enabled = deep.Checked;
             deepNote.Enabled = operationsNote.Enabled = deep.Checked;
@@ -115,18 +115,19 @@ namespace IxreVia
 
         private void Accept()
         {
+            // Standard carries none of the greyed choices, which MainForm would otherwise act on.
             Options = new CleanupOptions
             {
                 DeepCleaning = deep.Checked,
-                RecentTemporaryFiles = recentTemporary.Checked,
-                ThumbnailCache = thumbnails.Checked,
-                DirectXCache = directX.Checked,
-                ErrorReports = errorReports.Checked,
-                CrashFiles = crashFiles.Checked,
-                OldUpdateFiles = oldUpdates.Checked,
-                PreviousWindows = previousWindows.Checked,
-                WindowsComponents = components.Checked,
-                DeliveryOptimization = delivery.Checked
+                RecentTemporaryFiles = deep.Checked && recentTemporary.Checked,
+                ThumbnailCache = deep.Checked && thumbnails.Checked,
+                DirectXCache = deep.Checked && directX.Checked,
+                ErrorReports = deep.Checked && errorReports.Checked,
+                CrashFiles = deep.Checked && crashFiles.Checked,
+                OldUpdateFiles = deep.Checked && oldUpdates.Checked,
+                PreviousWindows = deep.Checked && previousWindows.Checked,
+                WindowsComponents = deep.Checked && components.Checked,
+                DeliveryOptimization = deep.Checked && delivery.Checked
             };
             DialogResult = DialogResult.OK;
         }

@@ -13,6 +13,8 @@ namespace IxreVia
         /// <summary>Creates or replaces "Desktop\name.lnk" pointing at target, started in workingDirectory.</summary>
         internal static string Create(string name, string target, string workingDirectory)
         {
+            // Elsewhere, creating the shell link COM class aborts the whole runtime (Mono).
+            if (Environment.OSVersion.Platform != PlatformID.Win32NT) throw new PlatformNotSupportedException("Raccourci du Bureau disponible uniquement sous Windows.");
             string desktop = Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory);
             // An empty path would make the link relative to the current directory.
             if (String.IsNullOrEmpty(desktop)) throw new IOException("Le Bureau de cette session est introuvable.");

@@ -15,11 +15,11 @@ namespace IxreVia.Tests
             options.WindowsComponents = options.DeliveryOptimization = options.PreviousWindows = true;
             Assert.Empty(AdvancedCleanup.Plan(options));
             options.DeepCleaning = true;
-            Assert.Equal(new[] { "components", "delivery", "previous-windows" }, Ids(AdvancedCleanup.Plan(options)));
-            options.WindowsComponents = false;
-            Assert.Equal(new[] { "delivery", "previous-windows" }, Ids(AdvancedCleanup.Plan(options)));
+            Assert.Equal(new[] { "delivery", "previous-windows", "components" }, Ids(AdvancedCleanup.Plan(options)));
+            options.DeliveryOptimization = false;
+            Assert.Equal(new[] { "previous-windows", "components" }, Ids(AdvancedCleanup.Plan(options)));
             options.PreviousWindows = false;
-            Assert.Equal(new[] { "delivery" }, Ids(AdvancedCleanup.Plan(options)));
+            Assert.Equal(new[] { "components" }, Ids(AdvancedCleanup.Plan(options)));
         }
 
         [Fact]

@@ -39,6 +39,15 @@ namespace IxreVia.Tests
             Assert.False(File.Exists(Path.Combine(folder, SupportDownload.ProgramName)));
         }
 
+        // The support download and the installer end with the shortcut; reaching the shell link
+        // class here would abort the whole runtime.
+        [Fact]
+        public void ShortcutRefusesThisPlatformBeforeTheShellLink()
+        {
+            PlatformNotSupportedException error = Assert.Throws<PlatformNotSupportedException>(() => DesktopShortcut.Create("Assistance SYNOZA", SupportDownload.ProgramName, AppDomain.CurrentDomain.BaseDirectory));
+            Assert.Equal("Raccourci du Bureau disponible uniquement sous Windows.", error.Message);
+        }
+
         [Fact]
         public void InstallerPackageIsTheCleanersBuildOutput()
         {
