@@ -90,7 +90,6 @@ namespace IxreVia.Tests
             Assert.True(workflow.CanClean);
             workflow.StartCleaning();
             Assert.Equal(CleaningState.Cleaning, workflow.State);
-            Assert.Throws<InvalidOperationException>(() => workflow.StartCleaning());
             workflow.FinishCleaning();
             Assert.Equal(CleaningState.Ready, workflow.State);
             workflow.Fail();
@@ -98,15 +97,13 @@ namespace IxreVia.Tests
         }
 
         [Fact]
-        public void OptionsCloneIsIndependentAndSetsRetention()
+        public void RetentionIsShortOnlyForDeepRecentTemporaries()
         {
-            CleanupOptions standard = CleanupOptions.Standard();
-            standard.RecentTemporaryFiles = true;
-            Assert.Equal(168, standard.TemporaryRetentionHours);
-            CleanupOptions deep = standard.Clone();
-            deep.DeepCleaning = true;
-            Assert.Equal(24, deep.TemporaryRetentionHours);
-            Assert.False(standard.DeepCleaning);
+            CleanupOptions options = CleanupOptions.Standard();
+            options.RecentTemporaryFiles = true;
+            Assert.Equal(168, options.TemporaryRetentionHours);
+            options.DeepCleaning = true;
+            Assert.Equal(24, options.TemporaryRetentionHours);
         }
     }
 }

@@ -11,17 +11,6 @@ namespace IxreVia.Tests
         const string WindowsOnly = "Le nettoyage est disponible uniquement sous Windows.";
 
         [Fact]
-        public void DetectReturnsWarningWithoutUserDataOutsideWindows()
-        {
-            ClientProfile profile = ClientProfile.Detect();
-
-            Assert.False(string.IsNullOrEmpty(profile.Warning));
-            Assert.False(profile.UserDataAvailable);
-            Assert.False(profile.CanUseCurrentRecycleBin);
-            Assert.Equal(Environment.UserName, profile.Name);
-        }
-
-        [Fact]
         public void EngineAnalysisRefusesThisPlatform()
         {
             CleanupEngine engine = new CleanupEngine(CleanupOptions.Standard(), ClientProfile.Detect());

@@ -1,6 +1,5 @@
 using System;
 using System.Reflection;
-using System.Threading;
 using System.Windows.Forms;
 using Xunit;
 
@@ -19,34 +18,25 @@ namespace IxreVia.Tests
         public void FirstAnalysisEndsWithTheEngineReason()
         {
             string status = null, report = null;
-            Exception failure = null;
-            Thread thread = new Thread(() =>
+            WindowThread.Run(() =>
             {
-                try
+                using (MainForm form = new MainForm())
                 {
-                    using (MainForm form = new MainForm())
+                    Label label = (Label)Field(form, "status");
+                    DateTime deadline = DateTime.UtcNow.AddSeconds(60);
+                    System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer { Interval = 100 };
+                    timer.Tick += delegate
                     {
-                        Label label = (Label)Field(form, "status");
-                        DateTime deadline = DateTime.UtcNow.AddSeconds(60);
-                        System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer { Interval = 100 };
-                        timer.Tick += delegate
-                        {
-                            if (label.Text != "Estimation impossible. Réessayez." && DateTime.UtcNow < deadline) return;
-                            timer.Stop();
-                            status = label.Text;
-                            report = (string)typeof(MainForm).GetMethod("BuildReport", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(form, null);
-                            form.Close();
-                        };
-                        timer.Start();
-                        Application.Run(form);
-                    }
+                        if (label.Text != "Estimation impossible. Réessayez." && DateTime.UtcNow < deadline) return;
+                        timer.Stop();
+                        status = label.Text;
+                        report = (string)typeof(MainForm).GetMethod("BuildReport", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(form, null);
+                        form.Close();
+                    };
+                    timer.Start();
+                    Application.Run(form);
                 }
-                catch (Exception exception) { failure = exception; }
             });
-            thread.SetApartmentState(ApartmentState.STA);
-            thread.Start();
-            thread.Join();
-            Assert.Null(failure);
             Assert.Equal("Estimation impossible. Réessayez.", status);
             Assert.Contains("ERREUR : Le nettoyage est disponible uniquement sous Windows.", report);
             Assert.Contains("MISES À JOUR : Mise à jour suspendue", report);

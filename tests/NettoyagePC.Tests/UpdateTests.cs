@@ -112,13 +112,14 @@ namespace IxreVia.Tests
         }
 
         static byte[] BuiltCleaner() { return File.ReadAllBytes(typeof(UpdateStartup).Assembly.Location); }
+        static readonly Version BuiltVersion = typeof(MainForm).Assembly.GetName().Version;
 
         [Fact]
         public void PortableExecutableVersionReadsTheBuiltCleaner()
         {
             byte[] image = BuiltCleaner();
             string name;
-            Assert.Equal(new Version(1, 2, 0, 0), PortableExecutableVersion.Read(image, out name));
+            Assert.Equal(BuiltVersion, PortableExecutableVersion.Read(image, out name));
             Assert.Equal("NettoyagePC", name);
             Array.Resize(ref image, image.Length / 2);
             Assert.Throws<InvalidDataException>(delegate { PortableExecutableVersion.Read(image, out name); });
@@ -163,7 +164,7 @@ namespace IxreVia.Tests
 
         static MemoryStream Archive(bool fourthFile)
         {
-            const string root = "SYNOZA-Maintenance-1.2.0.0/";
+            string root = "SYNOZA-Maintenance-" + BuiltVersion.ToString(4) + "/";
             MemoryStream stream = new MemoryStream();
             using (ZipArchive zip = new ZipArchive(stream, ZipArchiveMode.Create, true))
             {
@@ -184,7 +185,7 @@ namespace IxreVia.Tests
         [Fact]
         public void ValidateArchiveAcceptsTheCleanerPackageOnly()
         {
-            UpdateRelease release = new UpdateRelease(new Version(1, 2, 0, 0), new Uri("https://updates.example/x.zip"), new string('d', 64), 1, "", new byte[] { 1 });
+            UpdateRelease release = new UpdateRelease(BuiltVersion, new Uri("https://updates.example/x.zip"), new string('d', 64), 1, "", new byte[] { 1 });
             using (MemoryStream archive = Archive(false)) UpdateChannel.ValidateArchive(archive, release);
             using (MemoryStream archive = Archive(true))
             {
