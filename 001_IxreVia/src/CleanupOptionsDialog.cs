@@ -116,18 +116,18 @@ namespace IxreVia
         private void Accept()
         {
             // Standard carries none of the greyed choices, which MainForm would otherwise act on.
-            Options = new CleanupOptions
+            Options = !deep.Checked ? CleanupOptions.Standard() : new CleanupOptions
             {
-                DeepCleaning = deep.Checked,
-                RecentTemporaryFiles = deep.Checked && recentTemporary.Checked,
-                ThumbnailCache = deep.Checked && thumbnails.Checked,
-                DirectXCache = deep.Checked && directX.Checked,
-                ErrorReports = deep.Checked && errorReports.Checked,
-                CrashFiles = deep.Checked && crashFiles.Checked,
-                OldUpdateFiles = deep.Checked && oldUpdates.Checked,
-                PreviousWindows = deep.Checked && previousWindows.Checked,
-                WindowsComponents = deep.Checked && components.Checked,
-                DeliveryOptimization = deep.Checked && delivery.Checked
+                DeepCleaning = true,
+                RecentTemporaryFiles = recentTemporary.Checked,
+                ThumbnailCache = thumbnails.Checked,
+                DirectXCache = directX.Checked,
+                ErrorReports = errorReports.Checked,
+                CrashFiles = crashFiles.Checked,
+                OldUpdateFiles = oldUpdates.Checked,
+                PreviousWindows = previousWindows.Checked,
+                WindowsComponents = components.Checked,
+                DeliveryOptimization = delivery.Checked
             };
             DialogResult = DialogResult.OK;
         }
