@@ -23,7 +23,7 @@ namespace IxreVia
         /// ADIDOM_SKIP) from a real run. Success also needs ADIDOM_RESULT:OK, so a zero exit alone
         /// is not enough.
         /// </summary>
-        internal const string DeliveryScript = "$ErrorActionPreference='Stop'; $ProgressPreference='SilentlyContinue'; $module=Join-Path $env:WINDIR 'System32\\WindowsPowerShell\\v1.0\\Modules\\DeliveryOptimization\\DeliveryOptimization.psd1'; if(-not(Test-Path -LiteralPath $module)){Write-Output 'ADIDOM_SKIP:module';exit 3}; Import-Module -Name $module -ErrorAction Stop; $command=Get-Command Delete-DeliveryOptimizationCache -Module DeliveryOptimization -ErrorAction Stop; & $command -ErrorAction Stop | Out-Null; Write-Output 'ADIDOM_RESULT:OK'";
+        internal const string DeliveryScript = "$ErrorActionPreference='Stop'; $ProgressPreference='SilentlyContinue'; $module=Join-Path $env:WINDIR 'System32\\WindowsPowerShell\\v1.0\\Modules\\DeliveryOptimization\\DeliveryOptimization.psd1'; if(-not(Test-Path -LiteralPath $module)){Write-Output 'ADIDOM_SKIP:module';exit 3}; Import-Module -Name $module -ErrorAction Stop; $command=Get-Command Delete-DeliveryOptimizationCache -Module DeliveryOptimization -ErrorAction Stop; & $command -Force -ErrorAction Stop | Out-Null; Write-Output 'ADIDOM_RESULT:OK'";
 
         /// <summary>
         /// Returns null when the actions may run, otherwise a message for the user; platform is
