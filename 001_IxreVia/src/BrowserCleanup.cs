@@ -454,11 +454,21 @@ namespace IxreVia
             [DllImport("shell32.dll", CharSet = CharSet.Unicode, ExactSpelling = true)]
             private static extern int SHQueryRecycleBinW(string rootPath, ref QueryInformation information);
             [DllImport("shell32.dll", CharSet = CharSet.Unicode, ExactSpelling = true)]
+            private static extern int SHQueryRecycleBinW(string rootPath, ref PackedQueryInformation information);
+            [DllImport("shell32.dll", CharSet = CharSet.Unicode, ExactSpelling = true)]
             private static extern int SHEmptyRecycleBinW(IntPtr window, string rootPath, uint flags);
             public int Query(out long bytes, out long items)
             {
                 // The size field must be filled in before the call. A null root path queries the
                 // recycle bins of all drives.
+                if (IntPtr.Size == 4)
+                {
+                    PackedQueryInformation packed = new PackedQueryInformation { Size = (uint)Marshal.SizeOf(typeof(PackedQueryInformation)) };
+                    int packedResult = SHQueryRecycleBinW(null, ref packed);
+                    bytes = packed.Bytes;
+                    items = packed.Items;
+                    return packedResult;
+                }
                 QueryInformation information = new QueryInformation { Size = (uint)Marshal.SizeOf(typeof(QueryInformation)) };
                 int result = SHQueryRecycleBinW(null, ref information);
                 bytes = information.Bytes;
@@ -468,9 +478,21 @@ namespace IxreVia
             public int Empty(IntPtr window, uint flags) { return SHEmptyRecycleBinW(window, null, flags); }
 
             /// <summary>
-            /// Field order and types must match the native structure the shell fills in.
+            /// Field order and types must match the native structure the 64-bit shell fills in.
             /// </summary>
             private struct QueryInformation
+            {
+                internal uint Size;
+                internal long Bytes;
+                internal long Items;
+            }
+
+            /// <summary>
+            /// The 32-bit shell declares the same structure with 1-byte packing: 20 bytes, with
+            /// Bytes right after Size.
+            /// </summary>
+            [StructLayout(LayoutKind.Sequential, Pack = 1)]
+            private struct PackedQueryInformation
             {
                 internal uint Size;
                 internal long Bytes;
