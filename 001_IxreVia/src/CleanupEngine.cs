@@ -64,63 +64,66 @@ namespace IxreVia
         public System.Collections.Generic.List<CleanupTarget> GetAvailableTargets(bool includeWindows)
         {
             RequireWindows();
-            System.Collections.Generic.List<CleanupTarget> targets = new System.Collections.Generic.List<CleanupTarget>();
-            discoveryIssues.Clear();
-            // Without user data no user targets are listed, but the profile warning below is still
-            // reported.
-            string local = clientProfile.UserDataAvailable ? clientProfile.LocalAppData : null;
-            string roaming = clientProfile.UserDataAvailable ? clientProfile.RoamingAppData : null;
-            if (!string.IsNullOrEmpty(clientProfile.Warning))
-                discoveryIssues.Add(new CleanupIssue { Path = clientProfile.ProfilePath ?? string.Empty, Reason = clientProfile.Warning });
-            if (!string.IsNullOrEmpty(local))
+            lock (gate)
             {
-                AddFixedTarget(targets, "user", "Fichiers temporaires du profil client", clientProfile.TemporaryPath, CleanupCategory.Temporary,
-                    options.TemporaryRetentionHours);
-                foreach (CleanupTarget target in BrowserDiscovery.Discover(local, roaming, discoveryIssues))
-                    targets.Add(target);
-                AddFixedTarget(targets, "recent", "Raccourcis vers les documents récents", clientProfile.RecentPath, CleanupCategory.RecentItems);
-                if (options.DeepCleaning)
+                System.Collections.Generic.List<CleanupTarget> targets = new System.Collections.Generic.List<CleanupTarget>();
+                discoveryIssues.Clear();
+                // Without user data no user targets are listed, but the profile warning below is still
+                // reported.
+                string local = clientProfile.UserDataAvailable ? clientProfile.LocalAppData : null;
+                string roaming = clientProfile.UserDataAvailable ? clientProfile.RoamingAppData : null;
+                if (!string.IsNullOrEmpty(clientProfile.Warning))
+                    discoveryIssues.Add(new CleanupIssue { Path = clientProfile.ProfilePath ?? string.Empty, Reason = clientProfile.Warning });
+                if (!string.IsNullOrEmpty(local))
                 {
-                    if (options.ThumbnailCache) AddOptionalTarget(targets, "thumbnail", "Miniatures de l’Explorateur", Path.Combine(local, @"Microsoft\Windows\Explorer"), CleanupCategory.ThumbnailCache);
-                    if (options.DirectXCache) AddOptionalTarget(targets, "directx", "Cache DirectX du profil client", Path.Combine(local, "D3DSCache"), CleanupCategory.DirectXCache);
-                    if (options.ErrorReports)
-                    {
-                        AddOptionalTarget(targets, "wer-user-archive", "Rapports d’erreur utilisateur archivés > 30 jours", Path.Combine(local, @"Microsoft\Windows\WER\ReportArchive"), CleanupCategory.ErrorReports, 720);
-                        AddOptionalTarget(targets, "wer-user-queue", "Rapports d’erreur utilisateur en attente > 30 jours", Path.Combine(local, @"Microsoft\Windows\WER\ReportQueue"), CleanupCategory.ErrorReports, 720);
-                    }
-                    if (options.CrashFiles) AddOptionalTarget(targets, "crash-user", "Fichiers de crash utilisateur > 30 jours", Path.Combine(local, "CrashDumps"), CleanupCategory.CrashDump, 720);
-                }
-            }
-
-            // Without elevation, system targets are omitted without an issue.
-            if (includeWindows && IsAdministrator)
-            {
-                string systemRoot = Environment.GetFolderPath(Environment.SpecialFolder.Windows);
-                if (!string.IsNullOrEmpty(systemRoot))
-                {
-                    AddFixedTarget(targets, "windows", "Fichiers temporaires Windows", Path.Combine(systemRoot, "Temp"), CleanupCategory.Temporary,
+                    AddFixedTarget(targets, "user", "Fichiers temporaires du profil client", clientProfile.TemporaryPath, CleanupCategory.Temporary,
                         options.TemporaryRetentionHours);
-                    AddFixedTarget(targets, "windows-update", "Cache de téléchargement Windows Update", Path.Combine(systemRoot, @"SoftwareDistribution\Download"), CleanupCategory.WindowsUpdate);
-                    if (options.DeepCleaning && options.CrashFiles)
+                    foreach (CleanupTarget target in BrowserDiscovery.Discover(local, roaming, discoveryIssues))
+                        targets.Add(target);
+                    AddFixedTarget(targets, "recent", "Raccourcis vers les documents récents", clientProfile.RecentPath, CleanupCategory.RecentItems);
+                    if (options.DeepCleaning)
                     {
-                        AddOptionalTarget(targets, "crash-minidump", "Minidumps Windows > 30 jours", Path.Combine(systemRoot, "Minidump"), CleanupCategory.CrashDump, 720);
-                        // The kernel dump target is the Windows directory itself.
-                        AddFixedTarget(targets, "crash-kernel", "Fichier MEMORY.DMP > 30 jours", systemRoot, CleanupCategory.CrashDump, 720);
+                        if (options.ThumbnailCache) AddOptionalTarget(targets, "thumbnail", "Miniatures de l’Explorateur", Path.Combine(local, @"Microsoft\Windows\Explorer"), CleanupCategory.ThumbnailCache);
+                        if (options.DirectXCache) AddOptionalTarget(targets, "directx", "Cache DirectX du profil client", Path.Combine(local, "D3DSCache"), CleanupCategory.DirectXCache);
+                        if (options.ErrorReports)
+                        {
+                            AddOptionalTarget(targets, "wer-user-archive", "Rapports d’erreur utilisateur archivés > 30 jours", Path.Combine(local, @"Microsoft\Windows\WER\ReportArchive"), CleanupCategory.ErrorReports, 720);
+                            AddOptionalTarget(targets, "wer-user-queue", "Rapports d’erreur utilisateur en attente > 30 jours", Path.Combine(local, @"Microsoft\Windows\WER\ReportQueue"), CleanupCategory.ErrorReports, 720);
+                        }
+                        if (options.CrashFiles) AddOptionalTarget(targets, "crash-user", "Fichiers de crash utilisateur > 30 jours", Path.Combine(local, "CrashDumps"), CleanupCategory.CrashDump, 720);
                     }
                 }
-                if (options.DeepCleaning && options.ErrorReports)
+
+                // Without elevation, system targets are omitted without an issue.
+                if (includeWindows && IsAdministrator)
                 {
-                    string programData = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
-                    if (!string.IsNullOrEmpty(programData))
+                    string systemRoot = Environment.GetFolderPath(Environment.SpecialFolder.Windows);
+                    if (!string.IsNullOrEmpty(systemRoot))
                     {
-                        AddOptionalTarget(targets, "wer-system-archive", "Rapports d’erreur système archivés > 30 jours", Path.Combine(programData, @"Microsoft\Windows\WER\ReportArchive"), CleanupCategory.ErrorReports, 720);
-                        AddOptionalTarget(targets, "wer-system-queue", "Rapports d’erreur système en attente > 30 jours", Path.Combine(programData, @"Microsoft\Windows\WER\ReportQueue"), CleanupCategory.ErrorReports, 720);
+                        AddFixedTarget(targets, "windows", "Fichiers temporaires Windows", Path.Combine(systemRoot, "Temp"), CleanupCategory.Temporary,
+                            options.TemporaryRetentionHours);
+                        AddFixedTarget(targets, "windows-update", "Cache de téléchargement Windows Update", Path.Combine(systemRoot, @"SoftwareDistribution\Download"), CleanupCategory.WindowsUpdate);
+                        if (options.DeepCleaning && options.CrashFiles)
+                        {
+                            AddOptionalTarget(targets, "crash-minidump", "Minidumps Windows > 30 jours", Path.Combine(systemRoot, "Minidump"), CleanupCategory.CrashDump, 720);
+                            // The kernel dump target is the Windows directory itself.
+                            AddFixedTarget(targets, "crash-kernel", "Fichier MEMORY.DMP > 30 jours", systemRoot, CleanupCategory.CrashDump, 720);
+                        }
                     }
-                    else discoveryIssues.Add(new CleanupIssue { Path = string.Empty, Reason = "Dossier ProgramData indisponible ; rapports d’erreur système conservés." });
+                    if (options.DeepCleaning && options.ErrorReports)
+                    {
+                        string programData = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
+                        if (!string.IsNullOrEmpty(programData))
+                        {
+                            AddOptionalTarget(targets, "wer-system-archive", "Rapports d’erreur système archivés > 30 jours", Path.Combine(programData, @"Microsoft\Windows\WER\ReportArchive"), CleanupCategory.ErrorReports, 720);
+                            AddOptionalTarget(targets, "wer-system-queue", "Rapports d’erreur système en attente > 30 jours", Path.Combine(programData, @"Microsoft\Windows\WER\ReportQueue"), CleanupCategory.ErrorReports, 720);
+                        }
+                        else discoveryIssues.Add(new CleanupIssue { Path = string.Empty, Reason = "Dossier ProgramData indisponible ; rapports d’erreur système conservés." });
+                    }
+                    if (options.DeepCleaning && options.OldUpdateFiles) AddOldUpdateTargets(targets);
                 }
-                if (options.DeepCleaning && options.OldUpdateFiles) AddOldUpdateTargets(targets);
+                return targets;
             }
-            return targets;
         }
 
         /// <summary>Scans requested targets without deleting files.</summary>
