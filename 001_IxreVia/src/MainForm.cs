@@ -794,7 +794,7 @@ namespace IxreVia
             try
             {
                 ReadPreviousUpdateResult();
-                updateNote = UpdateStartup.ConfirmHealthyStart(AppDomain.CurrentDomain.BaseDirectory, Program.UpdateSessionNonce);
+                updateNote = UpdateStartup.ConfirmHealthyStart(AppDomain.CurrentDomain.BaseDirectory, Program.UpdateSessionNonce) + (updateNote == null ? string.Empty : "\r\n" + updateNote);
                 updateStartupCompleted = true;
                 UpdateNeedsAttention = false;
                 return true;
