@@ -55,7 +55,7 @@ namespace IxreVia.Tests
             string here = AppDomain.CurrentDomain.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar);
             string framework = Path.GetFileName(here);
             string configuration = Path.GetFileName(Path.GetDirectoryName(here));
-            string cleaner = Path.GetFullPath(Path.Combine(here, "..", "..", "..", "..", "..", "001_IxreVia", "bin", configuration, framework));
+            string cleaner = Path.GetFullPath(Path.Combine(here, "..", "..", "..", "..", "..", "IxreVia", "bin", configuration, framework));
 
             Assembly installer = Assembly.LoadFile(Path.Combine(here, "SYNOZA.Installer.exe"));
             string[] resources = installer.GetManifestResourceNames();
