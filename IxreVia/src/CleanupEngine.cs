@@ -4,7 +4,6 @@ using System.ComponentModel;
 using System.Diagnostics;
 using System.IO;
 using System.Reflection;
-using System.Runtime;
 using System.Security;
 using System.Security.Principal;
 using System.Threading;

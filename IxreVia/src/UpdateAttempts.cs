@@ -4,19 +4,13 @@ using System.ComponentModel;
 using System.Diagnostics;
 using System.Globalization;
 using System.IO;
-using System.IO.Compression;
-using System.Runtime;
 using System.Runtime.InteropServices;
 using System.Runtime.Serialization;
 using System.Runtime.Serialization.Json;
-using System.Security.AccessControl;
 using System.Security.Cryptography;
-using System.Security.Principal;
-using System.Runtime.Versioning;
 using System.ServiceProcess;
 using System.Text;
 using System.Threading;
-using System.Windows.Forms;
 
 namespace IxreVia
 {

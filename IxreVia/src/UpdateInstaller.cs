@@ -1,26 +1,17 @@
 using System;
 using System.Collections.Generic;
-using System.ComponentModel.Design;
 using System.Diagnostics;
-using System.Drawing.Imaging;
-using System.Drawing.Printing;
 using System.IO;
 using System.IO.Compression;
 using System.Globalization;
-using System.Net.NetworkInformation;
-using System.Net.Security;
-using System.Runtime.InteropServices;
 using System.Runtime.Serialization;
 using System.Runtime.Serialization.Json;
 using System.Security.AccessControl;
 using System.Security.Cryptography;
-using System.Security.Cryptography.X509Certificates;
-using System.Security.Policy;
 using System.Security.Principal;
 using System.Reflection;
 using System.Text;
 using System.Threading;
-using System.Windows.Forms;
 
 namespace IxreVia
 {

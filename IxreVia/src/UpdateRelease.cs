@@ -1,9 +1,4 @@
 using System;
-using System.Net.Security;
-using System.Runtime.Serialization.Json;
-using System.Security.Cryptography;
-using System.Security.Cryptography.X509Certificates;
-using System.Windows.Forms;
 
 namespace IxreVia
 {
