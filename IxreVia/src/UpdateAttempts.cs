@@ -276,7 +276,7 @@ namespace IxreVia
                     string latestNonce = null;
                     DateTime latest = DateTime.MinValue;
                     int entries = 0;
-                    bool sessionOwnsLatest = false;
+                    bool sessionHasAttempt = false;
                     using (new UpdateDirectoryPins(stateDirectory))
                     {
                         foreach (string attemptFile in Directory.EnumerateFiles(
@@ -305,7 +305,7 @@ namespace IxreVia
                             // nonce, not only the newest one.
                             if (attempt.Nonce == nonce)
                             {
-                                sessionOwnsLatest = true;
+                                sessionHasAttempt = true;
                                 // Une tentative de cette session encore active
                                 // ou non confirmée interdit toute suppression.
                                 if (attempt.Status != "confirmed")
@@ -327,7 +327,7 @@ namespace IxreVia
                     }
                     // La dernière session confirmée reste conservée. Une session
                     // sans historique reste aussi conservée par précaution.
-                    if (!sessionOwnsLatest || latestNonce == null ||
+                    if (!sessionHasAttempt || latestNonce == null ||
                         latestNonce == nonce)
                     {
                         reason = "Dernière mise à jour confirmée ou historique absent.";
@@ -618,11 +618,11 @@ namespace IxreVia
                 int clr = Rva(clrRva, 72);
                 if (U32(clr) < 72) { throw Invalid(); }
                 uint clrFlags = U32(clr + 16);
-                uint metadataToken = U32(clr + 20);
+                uint entryPointToken = U32(clr + 20);
                 // Bit 0 (IL only) must be set and bit 4 (native entry point) must be clear. The
                 // entry-point token must then be a non-zero MethodDef (table 0x06) token.
                 if ((clrFlags & 1) == 0 || (clrFlags & 16) != 0 ||
-                    metadataToken >> 24 != 0x06 || (metadataToken & 0xffffff) == 0) { throw Invalid(); }
+                    entryPointToken >> 24 != 0x06 || (entryPointToken & 0xffffff) == 0) { throw Invalid(); }
                 metadataSize = Count(U32(clr + 12));
                 if (metadataSize < 24) { throw Invalid(); }
                 metadataStart = Rva(U32(clr + 8), metadataSize);
@@ -702,7 +702,7 @@ namespace IxreVia
                 // A single row in Assembly is mandatory in a managed binary.  The
                 // CLR header's entry-point token itself must point inside the
                 // MethodDef table; finding some other Version is not enough.
-                if (rows[0x20] != 1 || (metadataToken & 0xffffff) > rows[0x06]) { throw Invalid(); }
+                if (rows[0x20] != 1 || (entryPointToken & 0xffffff) > rows[0x06]) { throw Invalid(); }
                 // Tables are stored in table-number order, so adding the sizes of tables 0x00
                 // through 0x1F lands on the first row of the Assembly table (0x20). Rows for
                 // tables above 0x1F are never needed.
