@@ -173,10 +173,9 @@ namespace IxreVia
             {
                 if (key == null) return AdvancedCleanup.Skip(action, "La catégorie Windows « Ancienne installation » n’est pas disponible.");
                 Guid clsid;
-                object raw = key.GetValue(null);
                 // The key's default value must be the handler's CLSID; anything else becomes a
                 // skip.
-                if (!Guid.TryParse(raw as string, out clsid)) return AdvancedCleanup.Skip(action, "Le gestionnaire Windows de cette catégorie n’est pas reconnu.");
+                if (!Guid.TryParse(key.GetValue(null) as string, out clsid)) return AdvancedCleanup.Skip(action, "Le gestionnaire Windows de cette catégorie n’est pas reconnu.");
                 object instance = null;
                 IEmptyVolumeCache handler = null;
                 var callback = new CleanupCallback(cancellation, progress, action.Name);

@@ -309,8 +309,8 @@ namespace IxreVia
         private static void AddDiscoveryError(IList<CleanupIssue> issues, string path, Exception error)
         {
             Win32Exception win32 = error as Win32Exception;
-            if (win32 != null && win32.NativeErrorCode == ErrorFileNotFound ||
-                win32 != null && win32.NativeErrorCode == ErrorPathNotFound)
+            if (win32 != null && (win32.NativeErrorCode == ErrorFileNotFound ||
+                win32.NativeErrorCode == ErrorPathNotFound))
                 return;
             AddDiscoveryIssue(issues, path,
                 "Profil ou cache non parcouru (accès refusé, lien ou état non vérifiable) ; analyse partielle.");
