@@ -21,7 +21,7 @@ namespace IxreVia
         readonly object gate = new object();
         readonly CleanupOptions options;
         readonly ClientProfile clientProfile;
-        readonly System.Collections.Generic.List<CleanupIssue> discoveryIssues = new System.Collections.Generic.List<CleanupIssue>();
+        readonly List<CleanupIssue> discoveryIssues = new List<CleanupIssue>();
         ScanResult issuedResult;
         TrustedScan trustedScan;
 
@@ -60,12 +60,12 @@ namespace IxreVia
         }
 
         /// <summary>Gets exact safe targets on the current client profile.</summary>
-        public System.Collections.Generic.List<CleanupTarget> GetAvailableTargets(bool includeWindows)
+        public List<CleanupTarget> GetAvailableTargets(bool includeWindows)
         {
             RequireWindows();
             lock (gate)
             {
-                System.Collections.Generic.List<CleanupTarget> targets = new System.Collections.Generic.List<CleanupTarget>();
+                List<CleanupTarget> targets = new List<CleanupTarget>();
                 discoveryIssues.Clear();
                 // Without user data no user targets are listed, but the profile warning below is still
                 // reported.
@@ -126,7 +126,7 @@ namespace IxreVia
         }
 
         /// <summary>Scans requested targets without deleting files.</summary>
-        public ScanResult Scan(System.Collections.Generic.IList<CleanupTarget> targets, CancellationToken cancellation, IProgress<CleanupProgress> progress)
+        public ScanResult Scan(IList<CleanupTarget> targets, CancellationToken cancellation, IProgress<CleanupProgress> progress)
         {
             RequireWindows();
             lock (gate)
@@ -141,7 +141,7 @@ namespace IxreVia
                 result.CutoffUtc = result.StartedUtc.AddHours(-options.TemporaryRetentionHours);
                 // Validation precedes the copy of discoveryIssues because it reruns discovery and
                 // replaces that list.
-                System.Collections.Generic.List<CleanupTarget> requested = ValidateTargets(targets);
+                List<CleanupTarget> requested = ValidateTargets(targets);
                 foreach (CleanupTarget target in requested) result.Targets.Add(CloneTarget(target));
                 foreach (CleanupIssue issue in discoveryIssues) AddScanIssue(result, issue.Path, issue.Reason);
                 string executableDirectory = ExecutableDirectory();
@@ -249,7 +249,7 @@ namespace IxreVia
                     }
                     // Targets that are no longer discoverable are dropped rather than rejected.
                     // Their candidates then find no target and are kept as out of scope.
-                    System.Collections.Generic.List<CleanupTarget> selected = ValidateTargets(snapshot.Targets, true);
+                    List<CleanupTarget> selected = ValidateTargets(snapshot.Targets, true);
                     string executableDirectory = ExecutableDirectory();
                     // The earlier of now and the scan start is used, so a clock set back after the
                     // scan can only move the cutoff earlier. For example, with a 10:00 scan, a
@@ -434,7 +434,7 @@ namespace IxreVia
                         {
                             // Restore conflicts are added even when the clean ended early, and
                             // they flag the result for attention.
-                            System.Collections.Generic.List<CleanupIssue> conflicts = updateLease.Restore();
+                            List<CleanupIssue> conflicts = updateLease.Restore();
                             if (conflicts.Count != 0) result.AttentionRequired = true;
                             foreach (CleanupIssue conflict in conflicts) AddPriorityIssue(result.Issues, conflict);
                         }
@@ -536,7 +536,7 @@ namespace IxreVia
             catch (Exception exception) { if (!IsExpectedFileError(exception)) throw; AddScanIssue(context.Result, directory, Describe(exception)); }
         }
 
-        System.Collections.Generic.List<CleanupTarget> ValidateTargets(System.Collections.Generic.IList<CleanupTarget> requested,
+        List<CleanupTarget> ValidateTargets(IList<CleanupTarget> requested,
             bool allowUnavailable = false)
         {
             // Between 1 and 256 targets are accepted. Null or empty input throws rather than
@@ -544,8 +544,8 @@ namespace IxreVia
             if (requested == null || requested.Count == 0 || requested.Count > 256) throw new ArgumentException("Choisissez une cible de nettoyage reconnue.", "requested");
             // Rediscovery here also clears discoveryIssues. In Scan this runs before those issues
             // are copied, so the result reports the fresh discovery.
-            System.Collections.Generic.List<CleanupTarget> available = GetAvailableTargets(true);
-            System.Collections.Generic.List<CleanupTarget> validated = new System.Collections.Generic.List<CleanupTarget>();
+            List<CleanupTarget> available = GetAvailableTargets(true);
+            List<CleanupTarget> validated = new List<CleanupTarget>();
             foreach (CleanupTarget candidate in requested)
             {
                 CleanupTarget match = candidate == null ? null : FindTarget(available, candidate.Id);
@@ -562,7 +562,7 @@ namespace IxreVia
             return validated;
         }
 
-        static void AddFixedTarget(System.Collections.Generic.List<CleanupTarget> targets, string id, string label, string path,
+        static void AddFixedTarget(List<CleanupTarget> targets, string id, string label, string path,
             CleanupCategory category = CleanupCategory.Temporary, int retentionHours = 0)
         {
             string normalized = Normalize(path);
@@ -571,7 +571,7 @@ namespace IxreVia
             targets.Add(new CleanupTarget { Id = id, Label = label, Path = normalized, Category = category, RetentionHours = retentionHours });
         }
 
-        void AddOptionalTarget(System.Collections.Generic.List<CleanupTarget> targets, string id, string label, string path,
+        void AddOptionalTarget(List<CleanupTarget> targets, string id, string label, string path,
             CleanupCategory category, int retentionHours = 0)
         {
             try
@@ -604,7 +604,7 @@ namespace IxreVia
             return analysisUtc.AddHours(-hours);
         }
 
-        void AddOldUpdateTargets(System.Collections.Generic.List<CleanupTarget> targets)
+        void AddOldUpdateTargets(List<CleanupTarget> targets)
         {
             string programData = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
             if (string.IsNullOrEmpty(programData))
@@ -673,7 +673,7 @@ namespace IxreVia
             return Normalize(Path.GetDirectoryName(assembly.Location));
         }
 
-        static CleanupTarget FindTarget(System.Collections.Generic.IList<CleanupTarget> targets, string id)
+        static CleanupTarget FindTarget(IList<CleanupTarget> targets, string id)
         {
             foreach (CleanupTarget target in targets) if (string.Equals(target.Id, id, StringComparison.Ordinal)) return target;
             return null;
@@ -710,8 +710,8 @@ namespace IxreVia
         sealed class TrustedScan
         {
             internal readonly Dictionary<string, RootIdentity> Roots;
-            internal readonly System.Collections.Generic.List<CleanupTarget> Targets = new System.Collections.Generic.List<CleanupTarget>();
-            internal readonly System.Collections.Generic.List<CleanupCandidate> Candidates = new System.Collections.Generic.List<CleanupCandidate>();
+            internal readonly List<CleanupTarget> Targets = new List<CleanupTarget>();
+            internal readonly List<CleanupCandidate> Candidates = new List<CleanupCandidate>();
             internal readonly DateTime CutoffUtc;
             internal DateTime StartedUtc { get { return startedUtc; } }
             internal readonly bool Complete;
@@ -809,9 +809,9 @@ namespace IxreVia
         /// <summary>
         /// Issues beyond 1000 are dropped silently.
         /// </summary>
-        static void AddIssue(System.Collections.Generic.List<CleanupIssue> issues, string path, string reason) { if (issues.Count < 1000) issues.Add(new CleanupIssue { Path = path, Reason = reason }); }
+        static void AddIssue(List<CleanupIssue> issues, string path, string reason) { if (issues.Count < 1000) issues.Add(new CleanupIssue { Path = path, Reason = reason }); }
 
-        static void AddPriorityIssue(System.Collections.Generic.List<CleanupIssue> issues, CleanupIssue issue)
+        static void AddPriorityIssue(List<CleanupIssue> issues, CleanupIssue issue)
         {
             // Priority issues go to the front. When the list is full the last entry is removed, so
             // the count stays at 1000.
