@@ -228,7 +228,7 @@ namespace IxreVia
                 string openTargetId = null;
                 string openCandidateDirectory = null;
                 Queue<string> recentFiles = new Queue<string>();
-                HashSet<string> closedBrowsers = new HashSet<string>(StringComparer.Ordinal);
+                HashSet<string> runningBrowsers = new HashSet<string>(StringComparer.Ordinal);
                 TrustedScan snapshot = trustedScan;
                 // The scan is captured and both stored references are cleared before any check, so
                 // a scan result can drive at most one clean. Every early return below still leaves
@@ -280,31 +280,30 @@ namespace IxreVia
                             // an active system keeps every temporary candidate of this run.
                             if (target.Category == CleanupCategory.Temporary && !retentionApplies)
                                 throw new InvalidOperationException("Temporaires récents conservés : " + quietReason);
-                            string expiry;
+                            string retentionReason;
                             // Update session folders are re-checked against the current time, not
                             // the scan time.
-                            if (target.Category == CleanupCategory.UpdateSessionFiles && !UpdateCacheRetention.IsEligible(target.Path, DateTime.UtcNow, out expiry))
-                                throw new InvalidOperationException(expiry);
-                            else if (target.Category == CleanupCategory.BrowserCache && closedBrowsers.Contains(target.BrowserProcessName))
+                            if (target.Category == CleanupCategory.UpdateSessionFiles && !UpdateCacheRetention.IsEligible(target.Path, DateTime.UtcNow, out retentionReason))
+                                throw new InvalidOperationException(retentionReason);
+                            else if (target.Category == CleanupCategory.BrowserCache && runningBrowsers.Contains(target.BrowserProcessName))
                             {
-                                closedBrowsers.Add(target.BrowserProcessName);
                                 throw new InvalidOperationException("Navigateur ouvert ou état indisponible : cache conservé.");
                             }
                             if (target.Category == CleanupCategory.WindowsUpdate)
                             {
                                 if (updatesUnavailable) throw new InvalidOperationException("Windows Update indisponible : cache conservé.");
-                                string updateGate;
+                                string updateReason;
                                 List<CleanupIssue> updateConflicts;
                                 // The lease is taken lazily, once, on the first Windows Update
                                 // candidate. A failure marks Update as unavailable so later
                                 // candidates are refused without another attempt.
                                 if (updateLease == null && !WindowsUpdateLease.TryAcquire(cancellation, out updateLease,
-                                    out updateGate, out updateConflicts))
+                                    out updateReason, out updateConflicts))
                                 {
                                     foreach (CleanupIssue conflict in updateConflicts) AddPriorityIssue(result.Issues, conflict);
                                     if (updateConflicts.Count != 0) result.AttentionRequired = true;
                                     updatesUnavailable = true;
-                                    throw new InvalidOperationException(updateGate);
+                                    throw new InvalidOperationException(updateReason);
                                 }
                             }
 
@@ -353,7 +352,7 @@ namespace IxreVia
                                 cancellation.ThrowIfCancellationRequested();
                                 if (target.Category == CleanupCategory.BrowserCache && IsBrowserRunning(target.BrowserProcessName))
                                 {
-                                    closedBrowsers.Add(target.BrowserProcessName);
+                                    runningBrowsers.Add(target.BrowserProcessName);
                                     throw new InvalidOperationException("Le navigateur a été ouvert : cache conservé.");
                                 }
                                 if (target.Category == CleanupCategory.WindowsUpdate)
