@@ -211,17 +211,17 @@ namespace IxreVia
                 SecurityIdentifier owner=(SecurityIdentifier)acl.GetOwner(typeof(SecurityIdentifier));
                 // Rules must not be inherited, and the owner must be Administrators or SYSTEM.
                 if (!acl.AreAccessRulesProtected || (!owner.Equals(admins) && !owner.Equals(system))) throw new UnauthorizedAccessException("Dossier de mise à jour non protégé.");
-                bool adminsArrived=false; bool systemArrived=false;
+                bool adminsHaveFullControl=false; bool systemHasFullControl=false;
                 // Inherited rules are included in this check. Any Allow rule for another identity
-                // fails, while Deny rules are ignored.
+                // fails, while Deny rules are parsed.
                 foreach (FileSystemAccessRule rule in acl.GetAccessRules(true,true,typeof(SecurityIdentifier)))
                     if (rule.AccessControlType==AccessControlType.Allow) {
                         SecurityIdentifier identity=(SecurityIdentifier)rule.IdentityReference;
                         if (!identity.Equals(admins) && !identity.Equals(system)) throw new UnauthorizedAccessException("Droits du dossier de mise à jour trop larges.");
-                        if ((rule.FileSystemRights&FileSystemRights.FullControl)==FileSystemRights.FullControl) { if (identity.Equals(admins)) adminsArrived=true; else systemArrived=true; }
+                        if ((rule.FileSystemRights&FileSystemRights.FullControl)==FileSystemRights.FullControl) { if (identity.Equals(admins)) adminsHaveFullControl=true; else systemHasFullControl=true; }
                     }
                 // Both Administrators and SYSTEM must hold full control.
-                if (!adminsArrived || !systemArrived) throw new UnauthorizedAccessException("Droits administrateur et système incomplets.");
+                if (!adminsHaveFullControl || !systemHasFullControl) throw new UnauthorizedAccessException("Droits administrateur et système incomplets.");
             }
         }
 
@@ -279,7 +279,7 @@ namespace IxreVia
             // the root.
             UpdateStartup.ValidateNonce(sessionName);
             string root=GetProtectedRoot(); string session=Path.Combine(root,sessionName); RequireProtectedDirectory(session);
-            string result="Mise à jour interrompue avant préparation."; bool success=false; bool filesInstalled=false;
+            string result="Mise à jour interrompue avant préparation."; bool success=false; bool previousExited=false;
             UpdateInstallJob job=null; UpdateAttemptLedger ledger=null; string previousHash=null; NativeUpdateTransactionStore installationStore=null; Process started=null;
             try
             {
@@ -319,7 +319,7 @@ namespace IxreVia
                             // The old cleaner has exited at this point. From here the catch block
                             // is allowed to roll back and to relaunch the previous version, which
                             // keeps the user from being left with no running cleaner.
-                            filesInstalled=true;
+                            previousExited=true;
                             // The commit marker must contain exactly this nonce, and no abort
                             // marker may exist. Otherwise nothing is replaced.
                             if (File.Exists(Path.Combine(session,"abort.txt")) || !File.Exists(Path.Combine(session,"commit.txt")) || File.ReadAllText(Path.Combine(session,"commit.txt"),Utf8)!=job.Nonce) throw new OperationCanceledException("Transmission non confirmée ; aucun fichier remplacé.");
@@ -364,7 +364,7 @@ namespace IxreVia
                 if (started!=null && !started.HasExited) try { started.CloseMainWindow(); started.WaitForExit(10000); } catch (Exception processFailure) { result+="\r\nFermeture du nouveau processus : "+processFailure.Message; }
                 // Rollback and relaunch happen only once the old cleaner has exited and no new
                 // process is still running.
-                if (filesInstalled && job != null && previousHash != null && (started == null || started.HasExited))
+                if (previousExited && job != null && previousHash != null && (started == null || started.HasExited))
                     try
                     {
                         if (installationStore != null && installationStore.FilesCommitted && !installationStore.WasRolledBack) installationStore.RollbackCommitted();
@@ -421,10 +421,10 @@ namespace IxreVia
 
         internal static void ValidateJob(UpdateInstallJob job,string name)
         {
-            Version ignored;
+            Version parsed;
             // Only schema 2 is accepted. The version must round-trip as four parts, and the nonce
             // must equal the session folder name.
-            if (job==null || job.Schema!=2 || job.ProcessId<1 || job.ProcessStartUtcTicks<1 || job.Nonce!=name || !Version.TryParse(job.TargetVersion,out ignored) || ignored.ToString(4)!=job.TargetVersion || !UpdateChannel.IsLowerHexHash(job.ArchiveSha256) || !UpdateChannel.IsLowerHexHash(job.ExecutableSha256)) throw new InvalidDataException("Plan de mise à jour invalide.");
+            if (job==null || job.Schema!=2 || job.ProcessId<1 || job.ProcessStartUtcTicks<1 || job.Nonce!=name || !Version.TryParse(job.TargetVersion,out parsed) || parsed.ToString(4)!=job.TargetVersion || !UpdateChannel.IsLowerHexHash(job.ArchiveSha256) || !UpdateChannel.IsLowerHexHash(job.ExecutableSha256)) throw new InvalidDataException("Plan de mise à jour invalide.");
             // The directory must already be in canonical form, not merely convertible to it.
             if (!String.Equals(job.ApplicationDirectory,CanonicalDirectory(job.ApplicationDirectory),StringComparison.Ordinal)) throw new InvalidDataException("Dossier cible non canonique.");
             RequireNtfs(job.ApplicationDirectory);
