@@ -256,7 +256,7 @@ namespace IxreVia
             // The length must equal the signed size before any hashing is done.
             if (!archive.CanRead || !archive.CanSeek || archive.Length != release.Bytes || archive.Length > MaximumArchiveBytes) throw new InvalidDataException("La taille de l’archive ne correspond pas au manifeste signé.");
             archive.Position = 0;
-            using (var sha256 = System.Security.Cryptography.SHA256.Create())
+            using (var sha256 = SHA256.Create())
             {
                 byte[] buffer = new byte[MaximumManifestBytes]; int read;
                 while ((read = archive.Read(buffer, 0, buffer.Length)) != 0) { cancellationToken.ThrowIfCancellationRequested(); sha256.TransformBlock(buffer, 0, read, buffer, 0); }
@@ -362,7 +362,7 @@ namespace IxreVia
             var expected = new HashSet<string>(StringComparer.Ordinal) { "schema", "product", "channel", "version", "url", "sha256", "bytes", "notes", "signature" };
             var seen = new HashSet<string>(StringComparer.Ordinal);
             var quotas = new System.Xml.XmlDictionaryReaderQuotas { MaxDepth = 4, MaxStringContentLength = MaximumManifestBytes, MaxArrayLength = 32, MaxBytesPerRead = 4096, MaxNameTableCharCount = 1024 };
-            using (System.Xml.XmlDictionaryReader reader = System.Runtime.Serialization.Json.JsonReaderWriterFactory.CreateJsonReader(bytes, quotas))
+            using (System.Xml.XmlDictionaryReader reader = JsonReaderWriterFactory.CreateJsonReader(bytes, quotas))
             {
                 reader.MoveToContent();
                 if (reader.LocalName != "root" || reader.NamespaceURI.Length != 0 || reader.GetAttribute("type") != "object" || reader.IsEmptyElement) throw new SerializationException("Le manifeste doit être un objet JSON.");
@@ -447,10 +447,10 @@ namespace IxreVia
             foreach (char value in hash) if (!((value >= '0' && value <= '9') || (value >= 'a' && value <= 'f'))) return false;
             return true;
         }
-        private static string ComputeHash(byte[] bytes) { using (var sha256 = System.Security.Cryptography.SHA256.Create()) return ToHex(sha256.ComputeHash(bytes)); }
+        private static string ComputeHash(byte[] bytes) { using (var sha256 = SHA256.Create()) return ToHex(sha256.ComputeHash(bytes)); }
         internal static string ToHex(byte[] bytes)
         {
-            System.Text.StringBuilder builder = new System.Text.StringBuilder(bytes.Length * 2);
+            StringBuilder builder = new StringBuilder(bytes.Length * 2);
             foreach (byte value in bytes) builder.Append(value.ToString("x2", CultureInfo.InvariantCulture));
             return builder.ToString();
         }
