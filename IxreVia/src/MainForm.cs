@@ -303,15 +303,15 @@ namespace IxreVia
                         oldFont.Dispose();
                     }
                     int iconSize = (int)(36F * dpi); int toolbar = Math.Max(Measure(graphics, modeLink, usable).Height, Measure(graphics, menuLink, usable).Height) + gap;
-                    int gearSize = (int)(38F * dpi); int modeWidth = TextRenderer.MeasureText(graphics, modeLink.Text, modeLink.Font, Size.Empty, TextFormatFlags.SingleLine | TextFormatFlags.NoPadding).Width + gap; int wordWidth = TextRenderer.MeasureText(graphics, wordmark.Text, wordmark.Font).Width; int brandHeight = Math.Max(iconSize, toolbar);
+                    int menuWidth = (int)(38F * dpi); int modeWidth = TextRenderer.MeasureText(graphics, modeLink.Text, modeLink.Font, Size.Empty, TextFormatFlags.SingleLine | TextFormatFlags.NoPadding).Width + gap; int wordWidth = TextRenderer.MeasureText(graphics, wordmark.Text, wordmark.Font).Width; int brandHeight = Math.Max(iconSize, toolbar);
                     brandIcon.SetBounds(margin, y, iconSize, iconSize);
                     // When the mode link, menu link and icon cannot share one row, the toolbar
                     // moves to its own row below the brand.
-                    bool narrow = usable < iconSize + gap + modeWidth + gearSize + gap;
+                    bool narrow = usable < iconSize + gap + modeWidth + menuWidth + gap;
                     // The wordmark is shown when the toolbar has moved to its own row, or when
                     // everything fits on one row.
-                    wordmark.Visible = narrow || usable > iconSize + gap + wordWidth + modeWidth + gearSize + gap;
-                    wordmark.SetBounds(margin + iconSize + gap, y, wordWidth, brandHeight); int toolbarY = narrow ? y + brandHeight + gap : y; menuLink.SetBounds(width - margin - gearSize, toolbarY, gearSize, brandHeight); modeLink.SetBounds(width - margin - gearSize - modeWidth - gap, toolbarY, modeWidth, brandHeight);
+                    wordmark.Visible = narrow || usable > iconSize + gap + wordWidth + modeWidth + menuWidth + gap;
+                    wordmark.SetBounds(margin + iconSize + gap, y, wordWidth, brandHeight); int toolbarY = narrow ? y + brandHeight + gap : y; menuLink.SetBounds(width - margin - menuWidth, toolbarY, menuWidth, brandHeight); modeLink.SetBounds(width - margin - menuWidth - modeWidth - gap, toolbarY, modeWidth, brandHeight);
                     y = toolbarY + brandHeight + 2 * gap; int captionHeight = Measure(graphics, caption, usable).Height + gap;
                     caption.SetBounds(margin, y, usable, captionHeight); y += captionHeight; int amountHeight = Measure(graphics, amount, usable).Height + 2 * gap; amount.SetBounds(margin, y, usable, amountHeight); y += amountHeight;
                     int statusHeight = Measure(graphics, status, usable).Height + gap; status.SetBounds(margin, y, usable, statusHeight); y += statusHeight + gap; progressBar.SetBounds(margin + usable / 4, y, usable / 2, Math.Max(3, (int)(3F * dpi))); y += gap;
@@ -326,8 +326,8 @@ namespace IxreVia
                     activityTitle.SetBounds(margin, y, usable, activityLabelHeight); y += activityLabelHeight;
                     // Each activity row is at least 24 pixels tall. Compact mode shows five rows
                     // and normal mode six.
-                    int activityRows = Math.Max(24, TextRenderer.MeasureText(graphics, "Ag", activity.Font).Height + gap / 2) * (compact ? 5 : 6);
-                    activity.SetBounds(margin, y, usable, activityRows); y += activityRows + gap;
+                    int activityHeight = Math.Max(24, TextRenderer.MeasureText(graphics, "Ag", activity.Font).Height + gap / 2) * (compact ? 5 : 6);
+                    activity.SetBounds(margin, y, usable, activityHeight); y += activityHeight + gap;
                     int footerHeight = Math.Max(Measure(graphics, versionLabel, usable).Height, Measure(graphics, profileLabel, usable).Height) + gap;
                     int versionWidth = TextRenderer.MeasureText(graphics, versionLabel.Text, versionLabel.Font).Width + gap;
                     versionLabel.SetBounds(margin, y, versionWidth, footerHeight);
@@ -419,14 +419,14 @@ namespace IxreVia
         void ApplyState() 
         {
 			modeLink.Enabled = !busy && !updateBusy && !supportBusy && !updateRestartPending;
-            bool rollback = workflow.State == CleaningState.Cleaning;
+            bool cleaning = workflow.State == CleaningState.Cleaning;
             // The button label follows the same precedence as the click handler: finished, then
             // busy, then retry, then clean.
-            action.Text = (finished && !busy) ? "Analyser à nouveau" : busy ? (rollback ? "Arrêter" : "Nettoyer") : ((CanRetry && attentionNotice == null) ? "Réessayer" : "Nettoyer");
+            action.Text = (finished && !busy) ? "Analyser à nouveau" : busy ? (cleaning ? "Arrêter" : "Nettoyer") : ((CanRetry && attentionNotice == null) ? "Réessayer" : "Nettoyer");
             // While busy, the button is enabled only during cleaning, where it acts as stop. An
             // analysis cannot be stopped from it. An attention notice disables it until a
             // re-analysis clears the notice.
-            action.Enabled = !supportBusy && !updateBusy && !updateRestartPending && (busy ? rollback : attentionNotice == null && (finished || workflow.CanClean || CanRetry)); supportLink.Enabled = !busy && !updateBusy && !supportBusy && !updateRestartPending; progressBar.Visible = busy || updateBusy || supportBusy; AcceptButton = !busy && !updateBusy && !supportBusy && action.Enabled ? action : null;
+            action.Enabled = !supportBusy && !updateBusy && !updateRestartPending && (busy ? cleaning : attentionNotice == null && (finished || workflow.CanClean || CanRetry)); supportLink.Enabled = !busy && !updateBusy && !supportBusy && !updateRestartPending; progressBar.Visible = busy || updateBusy || supportBusy; AcceptButton = !busy && !updateBusy && !supportBusy && action.Enabled ? action : null;
             // An attention notice overrides every other status text and colour until it is
             // cleared.
             if (attentionNotice != null) { status.Text = attentionNotice; status.ForeColor = Color.FromArgb(154, 76, 0); return; }
