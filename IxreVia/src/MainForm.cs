@@ -129,7 +129,7 @@ namespace IxreVia
             profileLabel.AutoEllipsis = true;
             progressBar.Style = ProgressBarStyle.Marquee; progressBar.MarqueeAnimationSpeed = 25; progressBar.Visible = false; action.Font = new Font("Segoe UI", 12F, FontStyle.Bold);
             ToolTip profileTip = new ToolTip();
-            profileTip.SetToolTip(profileLabel, "Poste : " + System.Environment.MachineName + "\r\nCompte traité : " + account);
+            profileTip.SetToolTip(profileLabel, "Poste : " + Environment.MachineName + "\r\nCompte traité : " + account);
             viewport.SizeChanged += delegate { ArrangePage(); };
             foreach (Control control in new Control[] { amount, caption, status, modeLink, supportLink })
             {
@@ -475,7 +475,7 @@ namespace IxreVia
 
             try
             {
-                System.Threading.CancellationToken token = cancellation.Token;
+                CancellationToken token = cancellation.Token;
                 IProgress<CleanupProgress> progress = MakeProgress();
                 List<CleanupTarget> targets = await Task.Run(() => engine.GetAvailableTargets(true));
                 token.ThrowIfCancellationRequested();
@@ -486,8 +486,7 @@ namespace IxreVia
                 // Otherwise a warning is kept, which marks the estimate as partial.
                 if (profile.CanUseCurrentRecycleBin)
                 {
-                    RecycleBinSnapshot recycleBin = await Task.Run(() => SystemCleanup.QueryRecycleBin());
-                    bin = recycleBin;
+                    bin = await Task.Run(() => SystemCleanup.QueryRecycleBin());
                 }
                 else { binWarning = "Corbeille du profil client conservée : l’identité administrateur est différente."; }
                 // The estimate is complete only when the scan was neither stopped nor truncated by
@@ -569,7 +568,7 @@ namespace IxreVia
             IntPtr window = Handle; bool wasCancelled = false;
             try
             {
-                System.Threading.CancellationToken token = cancellation.Token; IProgress<CleanupProgress> progress = MakeProgress();
+                CancellationToken token = cancellation.Token; IProgress<CleanupProgress> progress = MakeProgress();
                 if (scan != null && scan.Candidates.Count > 0) { cleanup = await Task.Run(() => engine.Clean(scan, token, progress)); }
                 // The bin is emptied only after file cleaning finished without a stop and without
                 // an attention flag. This holds even when no file cleaning ran, in which case
@@ -634,14 +633,14 @@ namespace IxreVia
             // Text captions use size 26 and only a byte figure keeps size 36.
             SetAmount(attentionNotice != null ? "À vérifier" : deleted > 0 ? FormatBytes(deleted) : (wasCancelled ? "Arrêté" : "Terminé"), deleted > 0 && attentionNotice == null ? 36 : 26);
             status.Text = operationNote ?? completionNotice ?? ((cleanup == null ? 0 : cleanup.DeletedFiles).ToString("N0") + " fichiers supprimés · bilan dans le menu •••");
-            ApplyState(); CloseIfRequested(); await Task.FromResult(0);
+            ApplyState(); CloseIfRequested();
         }
 
         private string BuildReport()
         {
             StringBuilder report = new StringBuilder();
             report.AppendLine("SYNOZA NETTOYEUR — BILAN 1.2.0");
-            report.AppendLine("Poste : " + System.Environment.MachineName + "\r\nCompte traité : " + account);
+            report.AppendLine("Poste : " + Environment.MachineName + "\r\nCompte traité : " + account);
             report.AppendLine("Bilan créé : " + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss zzz"));
             if (operationNote != null) { report.AppendLine("NOTE : " + operationNote); }
             if (updateNote != null) { report.AppendLine("MISES À JOUR : " + updateNote); }
@@ -737,7 +736,7 @@ namespace IxreVia
 
         private void ShowError(string title, string message)
         {
-            System.Windows.Forms.MessageBox.Show(this, message, title, MessageBoxButtons.OK, MessageBoxIcon.Information);
+            MessageBox.Show(this, message, title, MessageBoxButtons.OK, MessageBoxIcon.Information);
         }
 
         /// <summary>
