@@ -48,10 +48,10 @@ namespace FenteVik
         {
             actions.Add(action);
             footer.Controls.Add(action);
-            action.TextChanged += (e, g) => ArrangeDialog();
+            action.TextChanged += (o, e) => ArrangeDialog();
         }
 
-        protected void WatchText(Control control) { control.TextChanged += (e, g) => ArrangeDialog(); }
+        protected void WatchText(Control control) { control.TextChanged += (o, e) => ArrangeDialog(); }
 
         protected static int TextHeight(Graphics g, Control control, int width)
         {

@@ -45,7 +45,7 @@ namespace MimeZo
             MaximizeBox = true;
             // Extracting the icon from the assembly path can throw, so the generic application
             // icon is the fallback.
-            try { Icon = System.Drawing.Icon.ExtractAssociatedIcon(System.Reflection.Assembly.GetExecutingAssembly().Location); }
+            try { Icon = Icon.ExtractAssociatedIcon(System.Reflection.Assembly.GetExecutingAssembly().Location); }
             catch { Icon = SystemIcons.Application; }
             Image preview = null;
             using (Stream stream = System.Reflection.Assembly.GetExecutingAssembly().GetManifestResourceStream("SYNOZA.Icon.Preview"))
@@ -61,7 +61,7 @@ namespace MimeZo
             Disposed += (o, e) => preview.Dispose();
 
             heading.Text = "SYNOZA Nettoyeur";
-            heading.Font = new System.Drawing.Font("Segoe UI", 19, FontStyle.Bold);
+            heading.Font = new Font("Segoe UI", 19, FontStyle.Bold);
             subtitle.Text = "L’entretien Windows, simplement.";
             subtitle.ForeColor = Color.FromArgb(91, 109, 131);
             message = new Label { Text = "Le nettoyeur sera installé dans C:\\SYNOZA.\r\nUn raccourci sera créé sur le Bureau.\r\n\r\nL’assistance peut être téléchargée ensuite depuis le nettoyeur." };
@@ -73,7 +73,7 @@ namespace MimeZo
                 WatchText(label);
             }
 
-            install = new Button { Text = "Installer", BackColor = Color.FromArgb(20, 110, 220), ForeColor = Color.White, FlatStyle = FlatStyle.Flat, Font = new System.Drawing.Font("Segoe UI", 11, FontStyle.Bold) };
+            install = new Button { Text = "Installer", BackColor = Color.FromArgb(20, 110, 220), ForeColor = Color.White, FlatStyle = FlatStyle.Flat, Font = new Font("Segoe UI", 11, FontStyle.Bold) };
             install.FlatAppearance.BorderSize = 0;
             install.Click += async (o, e) => await InstallAsync();
             AddAction(install);
